@@ -461,6 +461,12 @@ namespace Rhino.Geometry
         {
             return ToPolyline().Length;
         }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "Polyline Curve ({0} points, length {1:0.####}) from {2} to {3}",
+                _points.Count, GetLength(), PointAtStart, PointAtEnd);
+        }
     }
 }
 
