@@ -243,7 +243,7 @@ namespace BravoNex.Components._1_Utils
 
             string jsonBody = Newtonsoft.Json.JsonConvert.SerializeObject(body);
 
-            var request = (HttpWebRequest)WebRequest.Create("https://api.openai.com/v1/chat/completions");
+            var request = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1").TrimEnd('/') + "/chat/completions");
             request.Method = "POST";
             request.ContentType = "application/json";
             request.Headers["Authorization"] = "Bearer " + apiKey;
