@@ -1,5 +1,6 @@
 // Example host for BravoNex: does Grasshopper's part with the stand-in in stubs/Grasshopper.
-// It loads the plug-in, opens a document file, solves it and prints every component's messages and outputs.
+// It loads the plug-in, opens a document file, solves it and prints every component's messages and outputs;
+// then each line of standard input solves the document again and prints again, until the input ends.
 using System;
 using System.Globalization;
 using System.IO;
@@ -34,6 +35,14 @@ namespace BravoNex.Examples
             Instances.ActiveCanvas.Document = doc;
             doc.NewSolution(true);
             Print(doc);
+
+            // Each line of input is a user's recompute: the active document is solved again, all objects expired.
+            while (Console.ReadLine() != null)
+            {
+                doc = Instances.ActiveCanvas.Document;
+                doc.NewSolution(true);
+                Print(doc);
+            }
             return 0;
         }
 

@@ -29,6 +29,45 @@ namespace Grasshopper.Kernel
             return true;
         }
 
+        // Removes the object and its wires; what it fed is expired.
+        public bool RemoveObject(IGH_DocumentObject obj, bool update)
+        {
+            if (!_objects.Remove(obj)) return false;
+            var docObject = (GH_DocumentObject)obj;
+            docObject.ExpireDownstream();
+            foreach (var input in docObject.InputParams()) input.RemoveAllSources();
+            foreach (var output in docObject.OutputParams())
+                foreach (var recipient in output.Recipients.ToList()) recipient.RemoveSource(output);
+            docObject.Document = null;
+            return true;
+        }
+
+        // Moves every object of the other document into this one; an object whose InstanceGuid is taken here gets
+        // a new one, and the groups that name it follow.
+        public void MergeDocument(GH_Document other, bool update, bool selectNewObjects)
+        {
+            var incoming = other._objects.ToList();
+            foreach (var obj in incoming)
+            {
+                if (FindObject(obj.InstanceGuid, true) == null) continue;
+                Guid old = obj.InstanceGuid;
+                obj.NewInstanceGuid();
+                foreach (var group in incoming.OfType<Special.GH_Group>())
+                {
+                    int at = group.ObjectIDs.IndexOf(old);
+                    if (at >= 0) group.ObjectIDs[at] = obj.InstanceGuid;
+                }
+            }
+            if (selectNewObjects)
+                foreach (var obj in _objects) obj.Attributes.Selected = false;
+            foreach (var obj in incoming)
+            {
+                other._objects.Remove(obj);
+                AddObject(obj, false);
+                if (selectNewObjects) obj.Attributes.Selected = true;
+            }
+        }
+
         public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly)
         {
             foreach (var obj in _objects)
@@ -95,6 +134,13 @@ namespace Grasshopper.Kernel
         {
             Document = GH_Archive.ReadDocument(path);
             return Document != null;
+        }
+
+        public bool SaveQuiet(string path)
+        {
+            GH_Archive.WriteDocument(Document, path);
+            Document.FilePath = path;
+            return true;
         }
     }
 

@@ -19,6 +19,8 @@ namespace Grasshopper.Kernel
         PointF Pivot { get; set; }
         RectangleF Bounds { get; }
         bool Selected { get; set; }
+        IGH_DocumentObject DocObject { get; }
+        IGH_Attributes GetTopLevel { get; }
         void ExpireLayout();
     }
 
@@ -41,6 +43,10 @@ namespace Grasshopper.Kernel
     // ---------- attributes: where an object sits on the canvas ----------
     public class GH_ObjectAttributes : IGH_Attributes
     {
+        private readonly GH_DocumentObject _owner;
+
+        public GH_ObjectAttributes(GH_DocumentObject owner) { _owner = owner; }
+
         // The stand-in draws nothing: every object occupies a box of this size below-right of its pivot.
         public const float Width = 120f;
         public const float Height = 40f;
@@ -48,6 +54,11 @@ namespace Grasshopper.Kernel
         public PointF Pivot { get; set; }
         public RectangleF Bounds => new RectangleF(Pivot.X, Pivot.Y, Width, Height);
         public bool Selected { get; set; }
+        public IGH_DocumentObject DocObject => _owner;
+
+        // A component's param answers with its component's attributes.
+        public IGH_Attributes GetTopLevel => _owner.TopLevelObject.Attributes;
+
         public void ExpireLayout() { }
     }
 
@@ -76,7 +87,7 @@ namespace Grasshopper.Kernel
         public Guid InstanceGuid { get; private set; }
         public IGH_Attributes Attributes { get; private set; }
 
-        public virtual void CreateAttributes() { Attributes = new GH_ObjectAttributes(); }
+        public void CreateAttributes() { Attributes = new GH_ObjectAttributes(this); }
         public void NewInstanceGuid() { InstanceGuid = Guid.NewGuid(); }
         public void NewInstanceGuid(Guid id) { InstanceGuid = id; }
         public GH_Document OnPingDocument() => TopLevelObject.Document;
