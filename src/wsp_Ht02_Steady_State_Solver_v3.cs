@@ -417,7 +417,9 @@ namespace BravoNex
                         else if (dB != 0) coeff = (kHarm / (dy * dy)) * conductionFactor;
                         else if (dC != 0) coeff = (kHarm / (dz * dz)) * conductionFactor;
 
-                        lock (A_sparse[i])
+                        // A boundary neighbour's temperature is known: its term goes to b, so A stays symmetric for CG
+                        if (hpN.IsBC1 || hpN.IsBC2) b_vec[i] += coeff * hpN.BC_Temperature;
+                        else lock (A_sparse[i])
                         {
                             A_sparse[i].Add((j, -coeff));
                         }
