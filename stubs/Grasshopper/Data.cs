@@ -43,7 +43,6 @@ namespace Grasshopper
         private readonly Dictionary<GH_Path, List<T>> _branches = new Dictionary<GH_Path, List<T>>();
 
         public IList<GH_Path> Paths => _paths.AsReadOnly();
-        public int BranchCount => _paths.Count;
         public int DataCount => _branches.Values.Sum(b => b.Count);
 
         public List<T> EnsurePath(GH_Path path)

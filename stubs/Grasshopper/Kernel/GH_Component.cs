@@ -89,8 +89,12 @@ namespace Grasshopper.Kernel
         public List<IGH_Param> Input { get; } = new List<IGH_Param>();
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
 
-        public bool RegisterInputParam(IGH_Param param) => Register(Input, param);
-        public bool RegisterOutputParam(IGH_Param param) => Register(Output, param);
+        public bool RegisterOutputParam(IGH_Param param)
+        {
+            ((GH_Param)param).Owner = _owner;
+            Output.Add(param);
+            return true;
+        }
 
         public bool UnregisterOutputParameter(IGH_Param param)
         {
@@ -99,13 +103,6 @@ namespace Grasshopper.Kernel
         }
 
         public void OnParametersChanged() { }
-
-        private bool Register(List<IGH_Param> list, IGH_Param param)
-        {
-            ((GH_Param)param).Owner = _owner;
-            list.Add(param);
-            return true;
-        }
     }
 
     public abstract class GH_ParamManager

@@ -32,11 +32,6 @@ namespace Rhino.Geometry
         public int C { get; set; }
         public int D { get; set; }
 
-        public bool IsTriangle
-        {
-            get { return C == D; }
-        }
-
         public bool IsQuad
         {
             get { return C != D; }
