@@ -2,6 +2,7 @@
 // take it along wires from their sources, and cast it to their own type as Grasshopper's params do.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -75,15 +76,16 @@ namespace Grasshopper.Kernel
             foreach (var value in values) PersistentData.Add(Cast(value), path);
         }
 
-        // Puts one item, a list or a tree into the volatile data, cast to this param's type.
-        internal void SetVolatileData(IGH_DataTree tree)
+        // Puts the items of one or more trees into the volatile data, cast to this param's type.
+        internal void SetVolatileData(params IGH_DataTree[] trees)
         {
             VolatileData.Clear();
-            foreach (var path in tree.Paths)
-            {
-                VolatileData.EnsurePath(path);
-                foreach (var item in tree.Branch(path)) VolatileData.Add(Cast(item), path);
-            }
+            foreach (var tree in trees)
+                foreach (var path in tree.Paths)
+                {
+                    VolatileData.EnsurePath(path);
+                    foreach (var item in tree.Branch(path)) VolatileData.Add(Cast(item), path);
+                }
         }
 
         internal object Cast(object value)
@@ -95,14 +97,8 @@ namespace Grasshopper.Kernel
         // A param collects its sources' data, or else its persistent data.
         internal override void ComputeData()
         {
-            if (_sources.Count == 0) { SetVolatileData(PersistentData); return; }
-            VolatileData.Clear();
-            foreach (GH_Param source in _sources)
-                foreach (var path in source.VolatileData.Paths)
-                {
-                    VolatileData.EnsurePath(path);
-                    foreach (var item in source.VolatileData.Branch(path)) VolatileData.Add(Cast(item), path);
-                }
+            if (_sources.Count == 0) SetVolatileData(PersistentData);
+            else SetVolatileData(_sources.Select(source => (IGH_DataTree)source.VolatileData).ToArray());
         }
 
         internal override IEnumerable<GH_Param> OutputParams() { yield return this; }
