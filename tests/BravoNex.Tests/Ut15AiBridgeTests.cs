@@ -59,13 +59,14 @@ namespace BravoNex.Tests
         [Fact]
         public void ExecuteBatchEditsTheCanvasAndReportsEachCommand()
         {
+            _note.Attributes.Selected = true;  // grouped, then deleted: it leaves the group
             string session = Start();
             JObject result = Execute(session, @"{'BatchId': 'b1', 'Commands': [
                 {'CommandType': 'add_panel', 'NickName': 'label', 'Text': 'hello', 'X': 400, 'Y': 0},
                 {'CommandType': 'add_number_slider', 'NickName': 'dT', 'Min': 0, 'Max': 40, 'Value': 12.3456, 'Decimals': 2},
                 {'CommandType': 'connect_wire', 'SourceNickName': 'dT', 'TargetNickName': 'wall', 'TargetParam': 'delta_t'},
                 {'CommandType': 'set_slider_value_by_name', 'TargetNickName': 'width', 'Value': 80, 'ExpandRange': true},
-                {'CommandType': 'create_group', 'GroupName': 'added', 'RecentCount': 2},
+                {'CommandType': 'create_group', 'GroupName': 'added', 'RecentCount': 2, 'UseSelected': true},
                 {'CommandType': 'delete_object', 'TargetNickName': 'note'},
                 {'CommandType': 'move_object_relative', 'TargetNickName': 'label', 'AnchorComponent': 'wall', 'Side': 'below', 'DX': 0, 'DY': 20},
                 {'CommandType': 'fold_canvas'}]}");

@@ -29,10 +29,11 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        // Removes the object and its wires; what it fed is expired.
+        // Removes the object, its wires and its place in every group; what it fed is expired.
         public bool RemoveObject(IGH_DocumentObject obj, bool update)
         {
             if (!_objects.Remove(obj)) return false;
+            foreach (var group in _objects.OfType<Special.GH_Group>()) group.ObjectIDs.Remove(obj.InstanceGuid);
             var docObject = (GH_DocumentObject)obj;
             docObject.ExpireDownstream();
             foreach (var input in docObject.InputParams()) input.RemoveAllSources();
