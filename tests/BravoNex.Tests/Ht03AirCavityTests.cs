@@ -78,5 +78,16 @@ namespace BravoNex.Tests
             Assert.Equal(1.0, Out1<double>(c, "fill"));    // Amax / (Dx·Dy)
             Assert.Equal(12.0, Out1<double>(c, "r_med"));  // 600 / 50
         }
+
+        [Fact]
+        public void ShowDebugOnTheFirstSolveComputesWithTheOtherInputs()
+        {
+            var c = new wsp_Ht03_Equivalent_Conductivity_Air_Cavity_v2();
+            Solve(c, ("mesh_void", Cavity()), ("flow", 3), ("show_debug", true));
+
+            Assert.Equal(14, c.Params.Output.Count);
+            Assert.Equal(new[] { 0.2758 }, Numbers(c, "eq_thermal_cond"));
+            Assert.Equal(0.04, Out1<double>(c, "d"));
+        }
     }
 }

@@ -297,6 +297,7 @@ namespace BravoNex.Components._9_Heat_Transfer
                     {
                         UpdateDebugOutputs(show_debug);
                         _debugEnabled = show_debug;
+                        _emitCacheOnlyNextSolve = false;
                         ExpireSolution(false);
                     });
                 }
@@ -304,6 +305,7 @@ namespace BravoNex.Components._9_Heat_Transfer
                 {
                     UpdateDebugOutputs(show_debug);
                     _debugEnabled = show_debug;
+                    _emitCacheOnlyNextSolve = false;
                 }
 
                 EmitCachedOutputs(da);
