@@ -223,7 +223,7 @@ namespace BravoNex
                     var hp = new HeatPoint
                     {
                         Location = p,
-                        MaterialID = mID + 1,
+                        MaterialID = matID,
                         IsBC1 = false,
                         IsBC2 = false,
                         IsAdiabatic = false,
@@ -300,15 +300,16 @@ namespace BravoNex
             }
 
             // 5) Assign conductivity
-            double[] k_lookup = new double[numMat + 1];
+            int maxMatID = mats[numMat - 1].matID;
+            double[] k_lookup = new double[maxMatID + 1];
             int kSupplied = kList.Count;
             if (kSupplied == 0)
             {
-                for (int i = 1; i <= numMat; i++) k_lookup[i] = 1.0;
+                for (int i = 1; i <= maxMatID; i++) k_lookup[i] = 1.0;
             }
             else
             {
-                for (int i = 0; i < numMat; i++)
+                for (int i = 0; i < maxMatID; i++)
                 {
                     if (i < kSupplied) k_lookup[i + 1] = kList[i];
                     else k_lookup[i + 1] = kList[kSupplied - 1];
@@ -317,7 +318,7 @@ namespace BravoNex
             foreach (var hp in allPts)
             {
                 int mID = hp.MaterialID;
-                if (mID < 1 || mID > numMat) mID = 1;
+                if (mID < 1 || mID > maxMatID) mID = 1;
                 hp.Conductivity = k_lookup[mID];
             }
 

@@ -37,6 +37,18 @@ namespace BravoNex.Tests
         }
 
         [Fact]
+        public void ThirdMaterialWithoutSecondKeepsItsNumberAndConductivity()
+        {
+            var c = new wsp_Ht02_Steady_State_Solver_v3();
+            Solve(c, ("mat1", Bar(0, 1, 2)), ("mat3", Bar(3, 4)), ("k", new[] { 1.0, 5.0, 1.0 }), ("BC1_pts", Bar(0)), ("BC2_pts", Bar(4)));
+
+            // k1 = k3 = 1: the same linear profile as one material; k2 = 5 belongs to no point
+            var expected = new[] { 20, 17.5, 15, 12.5, 10 }.SelectMany(t => Enumerable.Repeat(t, 4));
+            Assert.Equal(expected, Numbers(c, "temps"), new Tol(1e-4));
+            Assert.Equal(new[] { 1, 1, 1, 3, 3 }.SelectMany(id => Enumerable.Repeat(id, 4)), Out(c, "matID").Cast<int>());
+        }
+
+        [Fact]
         public void NoMaterialPointsStopsTheSolution()
         {
             var c = new wsp_Ht02_Steady_State_Solver_v3();
