@@ -114,14 +114,17 @@ namespace BravoNex.Tests
         }
 
         [Theory]
-        [InlineData("data.xlsx", true, true, "Unsupported file type")]
-        [InlineData("data.csv", false, true, "API Key Error")]
-        [InlineData("data.csv", true, false, "Waiting for 'run' input...")]
-        public void InputProblemsStopBeforeTheService(string dataName, bool keyExists, bool run, string expected)
+        [InlineData("data.xlsx", true, true, false, "Unsupported file type")]
+        [InlineData("data.csv", false, true, false, "API Key Error")]
+        [InlineData("data.csv", true, false, false, "Waiting for 'run' input...")]
+        [InlineData("data.csv", true, true, true, "Error: Cannot read file")]
+        public void InputProblemsStopBeforeTheService(string dataName, bool keyExists, bool run, bool locked, string expected)
         {
             string keyFile = keyExists ? Write("key.txt", Key) : Path.Combine(_dir, "missing_key.txt");
+            string dataFile = Write(dataName, "a,b\n1,2\n");
             var c = new wsp_Ut14_ChatGPT();
-            Solve(c, Inputs(keyFile, Write(dataName, "a,b\n1,2\n"), run));
+            using (locked ? File.Open(dataFile, FileMode.Open, FileAccess.Read, FileShare.None) : null)
+                Solve(c, Inputs(keyFile, dataFile, run));
 
             Assert.StartsWith(expected, Out1<string>(c, "response"));
             var errors = c.RuntimeMessages(GH_RuntimeMessageLevel.Error);

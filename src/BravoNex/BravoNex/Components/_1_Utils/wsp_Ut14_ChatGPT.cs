@@ -223,7 +223,7 @@ namespace BravoNex.Components._1_Utils
             }
             catch (Exception ex)
             {
-                return "Error reading file: " + ex.Message;
+                return "Error: Cannot read file - " + ex.Message;
             }
         }
 
