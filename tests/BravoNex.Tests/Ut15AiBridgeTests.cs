@@ -142,6 +142,7 @@ namespace BravoNex.Tests
         [Fact]
         public void SavedDocumentInsertsBackWithNewIdsWhereTheyCollide()
         {
+            Give(_bridge, ("recompute", false));  // the inserted objects are solved all the same, after this solution
             string session = Start();
             string file = Path.Combine(_path, "saved.gh");
             JObject result = Execute(session, $@"[

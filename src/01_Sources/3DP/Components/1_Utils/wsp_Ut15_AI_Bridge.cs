@@ -1132,7 +1132,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
 
                 ctx.Doc.MergeDocument(loaded, true, true);
 
-                ctx.Doc.NewSolution(true);
+                ExpireDocumentSoon(ctx.Doc);
                 ctx.MarkChanged();
 
                 return LocalCommandResult.SuccessResult(cmd.CommandId,
