@@ -653,7 +653,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
 
                 string old = panel.UserText;
                 panel.UserText = cmd.Text ?? string.Empty;
-                panel.ExpireSolution(true);
+                panel.ExpireSolution(false);
                 ctx.MarkChanged();
 
                 return LocalCommandResult.SuccessResult(cmd.CommandId,
@@ -692,7 +692,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                     if (cur < lo) slider.SetSliderValue(lo);
                     if (cur > hi) slider.SetSliderValue(hi);
 
-                    slider.ExpireSolution(true);
+                    slider.ExpireSolution(false);
                     updated++;
                     ctx.MarkChanged();
                 }
@@ -721,7 +721,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                 foreach (var slider in sliders)
                 {
                     ApplyDecimalsToSlider(slider, cmd.Decimals.Value);
-                    slider.ExpireSolution(true);
+                    slider.ExpireSolution(false);
                     updated++;
                     ctx.MarkChanged();
                 }
@@ -761,7 +761,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                         $"{(string.IsNullOrWhiteSpace(cmd.TargetParam) ? " (first input)" : " named '" + cmd.TargetParam + "'")}.");
 
                 targetParam.AddSource(sourceParam);
-                targetParam.ExpireSolution(true);
+                targetParam.ExpireSolution(false);
                 ctx.MarkChanged();
 
                 return LocalCommandResult.SuccessResult(cmd.CommandId,
@@ -808,7 +808,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                     targetParam.RemoveAllSources();
                 }
 
-                targetParam.ExpireSolution(true);
+                targetParam.ExpireSolution(false);
                 ctx.MarkChanged();
 
                 return LocalCommandResult.SuccessResult(cmd.CommandId,
