@@ -1,4 +1,4 @@
-// File: Components/9_Heat_Transfer/wsp_Ht03_Equivalent_Conductivity_Air_Cavity_v2.cs
+// File: Components/_9_Heat_Transfer/wsp_Ht03_Equivalent_Conductivity_Air_Cavity_v2.cs
 //
 // ISO 6946 equivalent thermal conductivity for UNVENTILATED air gaps (and “voids” that behave like gaps),
 // returning λeq per void mesh. Optionally shows debug outputs.
