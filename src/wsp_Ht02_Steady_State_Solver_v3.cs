@@ -163,9 +163,9 @@ namespace BravoNex
             var bc2Points = new List<Point3d>();
             double bc1Temp = 20.0;
             double bc2Temp = 10.0;
-            double bc1ConvCoeff = 0.0; // Added for BC1
-            double bc2ConvCoeff = 0.0; // Added for BC2
-            bool unitsMM = false;
+            double bc1ConvCoeff = 0.0;
+            double bc2ConvCoeff = 0.0;
+            bool geometryInMeters = false;
             int decimalsForRounding = 3;
 
             if (!DA.GetDataList(0, mat1Raw)) return;
@@ -179,25 +179,8 @@ namespace BravoNex
             DA.GetData(8, ref bc2Temp);
             DA.GetData(9, ref bc1ConvCoeff); // Get BC1 convective coefficient
             DA.GetData(10, ref bc2ConvCoeff); // Get BC2 convective coefficient
-            DA.GetData(11, ref unitsMM);
+            DA.GetData(11, ref geometryInMeters);
             DA.GetData(12, ref decimalsForRounding);
-
-            // Init Outputs
-            double totalHeatFlow = 0.0;
-            var localFluxList = new List<double>();
-            double specificHeat = 0.0;
-            double boundaryArea = 0.0;
-            double U_val = 0.0;
-            double R_conv1_val = 0.0; // Added for BC1 convective resistance
-            double R_conv2_val = 0.0; // Added for BC2 convective resistance
-            double R_tot_val = 0.0;
-            double R_tot_area_val = 0.0;
-            double C_tot_val = 0.0;
-            double C_area_val = 0.0;
-            
-            List<double> finalTArr = new List<double>();
-            List<Point3d> finalPts = new List<Point3d>();
-            List<int> finalMat = new List<int>();
 
             // 2) Build Materials
             var mats = new List<(List<Point3d> pts, int matID)>();
@@ -287,7 +270,7 @@ namespace BravoNex
             int N = allPts.Count;
 
             // 4) Convert to mm if needed
-            if (unitsMM)
+            if (geometryInMeters)
             {
                 foreach (var hp in allPts)
                 {
@@ -504,8 +487,7 @@ namespace BravoNex
             double areaEstimate_mm2 = 0.0;
             if (bc2List.Count > 0)
             {
-                BoundingBox bb;
-                bb = BoundingBox.Empty;
+                BoundingBox bb = BoundingBox.Empty;
                 foreach (var p in bc2List) bb.Union(p);
                 double dimX = bb.Max.X - bb.Min.X;
                 double dimY = bb.Max.Y - bb.Min.Y;
@@ -522,14 +504,14 @@ namespace BravoNex
             double areaEstimate_m2 = areaEstimate_mm2 * 1e-6;
 
             int countBC2 = bc2List.Count;
-            double floodingFactor = (countBC2 > 0) ? (areaEstimate_m2 / countBC2) : areaEstimate_m2;
+            double areaPerBcPoint = (countBC2 > 0) ? (areaEstimate_m2 / countBC2) : areaEstimate_m2;
 
             // 12) Compute total heat flow Q_total (W)
             double Q_total = 0.0;
             foreach (var hp in allPts)
             {
                 if (hp.IsBC2)
-                    Q_total += hp.HeatFlux * floodingFactor;
+                    Q_total += hp.HeatFlux * areaPerBcPoint;
             }
 
             // Convective resistances
@@ -550,53 +532,36 @@ namespace BravoNex
             // 13) Prepare final arrays
             List<double> finalFlux = new List<double>(fluxArr);
             List<double> finalT = new List<double>(N);
-            List<Point3d> finalPtsLocal = new List<Point3d>(N);
-            List<int> finalMatLocal = new List<int>(N);
-            
+            List<Point3d> finalPts = new List<Point3d>(N);
+            List<int> finalMat = new List<int>(N);
 
             for (int i = 0; i < N; i++)
             {
                 finalT.Add(allPts[i].Temperature);
-                finalPtsLocal.Add(allPts[i].Location);
-                finalMatLocal.Add(allPts[i].MaterialID);
+                finalPts.Add(allPts[i].Location);
+                finalMat.Add(allPts[i].MaterialID);
             }
 
             // 14) Also compute "area-based" or "area-specific" conductance/resistance
             double Q_spec = (areaEstimate_m2 > 1e-12) ? (Q_total / areaEstimate_m2) : 0.0;
-            double C_area_calc = (R_cond > 1e-12) ? (1.0 / R_cond) : 0.0;   // Conduction conductance
+            double C_area = (R_cond > 1e-12) ? (1.0 / R_cond) : 0.0;   // Conduction conductance
 
-            // Assign final outputs
-            totalHeatFlow = Q_total;
-            localFluxList = finalFlux;
-            specificHeat = Q_spec;
-            boundaryArea = areaEstimate_m2;
-            U_val = C_total;
-            R_conv1_val = R_conv1; // Assign BC1 resistance
-            R_conv2_val = R_conv2; // Assign BC2 resistance
-            R_tot_val = R_global;    // Global resistance
-            R_tot_area_val = R_total;
-            C_tot_val = C_global;    // Global conductance
-            C_area_val = C_area_calc;
-            finalTArr = finalT;
-            finalPts = finalPtsLocal;
-            finalMat = finalMatLocal;
-            
-            if (unitsMM) this.Message = "v1.0.4 [meters]";
+            if (geometryInMeters) this.Message = "v1.0.4 [meters]";
             else this.Message = "v1.0.4 [mm]";
 
             // Outputs
-            DA.SetData(0, totalHeatFlow);
-            DA.SetDataList(1, localFluxList);
-            DA.SetData(2, specificHeat);
-            DA.SetData(3, boundaryArea);
-            DA.SetData(4, U_val);
-            DA.SetData(5, R_conv1_val); // Output BC1 resistance
-            DA.SetData(6, R_conv2_val); // Output BC2 resistance
-            DA.SetData(7, R_tot_val);    // Output global resistance
-            DA.SetData(8, R_tot_area_val);
-            DA.SetData(9, C_tot_val);    // Output global conductance
-            DA.SetData(10, C_area_val);
-            DA.SetDataList(11, finalTArr);
+            DA.SetData(0, Q_total);
+            DA.SetDataList(1, finalFlux);
+            DA.SetData(2, Q_spec);
+            DA.SetData(3, areaEstimate_m2);
+            DA.SetData(4, C_total);
+            DA.SetData(5, R_conv1); // Output BC1 resistance
+            DA.SetData(6, R_conv2); // Output BC2 resistance
+            DA.SetData(7, R_global);    // Output global resistance
+            DA.SetData(8, R_total);
+            DA.SetData(9, C_global);    // Output global conductance
+            DA.SetData(10, C_area);
+            DA.SetDataList(11, finalT);
             DA.SetDataList(12, finalPts);
             DA.SetDataList(13, finalMat);
         }
