@@ -11,10 +11,10 @@ namespace BravoNex.Components._8_Characterization
 {
     /// Ch04 – Porosity Assessment
     ///
-    /// ✅ TPMS / lattice detection: average pore size / pore AR adjusted when avg(pore_vol)/component_vol > 0.8
-    /// ✅ Component AR (for comparison outputs)
-    /// ✅ Pore–flow relation from pore orientation, extent along flow, centroid distribution and porosity gating
-    /// ✅ PCA: uses MESH VERTICES (samples) + covariance + power-iteration principal eigen-direction
+    /// TPMS / lattice detection: average pore size / pore AR adjusted when avg(pore_vol)/component_vol > 0.8
+    /// Component AR (for comparison outputs)
+    /// Pore–flow relation from pore orientation, extent along flow, centroid distribution and porosity gating
+    /// PCA: uses MESH VERTICES (samples) + covariance + power-iteration principal eigen-direction
     public class wsp_Ch04_PorosityAssessment_test : GH_Component
     {
         private readonly string _versionTag;
@@ -23,7 +23,7 @@ namespace BravoNex.Components._8_Characterization
                  BuildDescription(),
                  "BravoNex", "8_Characterization")
         {
-            Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            Version v = Assembly.GetExecutingAssembly().GetName().Version;
             _versionTag = (v != null) ? $"v{v.Major}.{v.Minor}.{v.Build}" : "v1.0.x";
             Message = _versionTag;
         }
@@ -234,9 +234,9 @@ namespace BravoNex.Components._8_Characterization
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var meshSolids = new System.Collections.Generic.List<Mesh>();
-            var meshSolidsWet = new System.Collections.Generic.List<Mesh>();
-            var meshVoids = new System.Collections.Generic.List<Mesh>();
+            var meshSolids = new List<Mesh>();
+            var meshSolidsWet = new List<Mesh>();
+            var meshVoids = new List<Mesh>();
             Box bbox_in = Box.Unset;
 
             bool hasSolid = false;
@@ -410,16 +410,16 @@ namespace BravoNex.Components._8_Characterization
             // ------------------------------------------------------------------
             // Per-pore metrics (aspect ratio, sphericity, pore 3D volume + proj distribution)
             // ------------------------------------------------------------------
-            var sphericities = new System.Collections.Generic.List<double>();
-            var aspectRatios = new System.Collections.Generic.List<double>();
-            var poreBboxVolsMm3 = new System.Collections.Generic.List<double>();
-            var poreXsMm = new System.Collections.Generic.List<double>();
-            var poreYsMm = new System.Collections.Generic.List<double>();
-            var poreZsMm = new System.Collections.Generic.List<double>();
+            var sphericities = new List<double>();
+            var aspectRatios = new List<double>();
+            var poreBboxVolsMm3 = new List<double>();
+            var poreXsMm = new List<double>();
+            var poreYsMm = new List<double>();
+            var poreZsMm = new List<double>();
 
-            var poreVolsMm3 = new System.Collections.Generic.List<double>();
-            var alignScoreW = new System.Collections.Generic.List<double>();
-            var flowPos01 = new System.Collections.Generic.List<double>();
+            var poreVolsMm3 = new List<double>();
+            var alignScoreW = new List<double>();
+            var flowPos01 = new List<double>();
 
             int pcaMaxSamples = 300;
 
@@ -463,7 +463,7 @@ namespace BravoNex.Components._8_Characterization
 
                     // B) Spanning score span=[0..1] (set-like via projection extent along flow)
                     // Prefer sampled-vertex extent along flow if available.
-                    System.Collections.Generic.List<Point3d> sampleV = GetMeshSamplePoints(poreMesh, pcaMaxSamples);
+                    List<Point3d> sampleV = GetMeshSamplePoints(poreMesh, pcaMaxSamples);
                     double extAlong_mm = 0.0;
                     if (sampleV.Count >= 2)
                     {
@@ -510,7 +510,7 @@ namespace BravoNex.Components._8_Characterization
             int validPores = poreVolsMm3.Count;
 
             double avgSphericity = sphericities.Any() ? sphericities.Average() : 0.0;
-            double avgPoreAspectRatioNormNow = aspectRatios.Any() ? aspectRatios.Average() : 0.0;
+            double avgPoreAspectRatioNorm = aspectRatios.Any() ? aspectRatios.Average() : 0.0;
 
             double avgPoreBboxVolMm3 = poreBboxVolsMm3.Any() ? poreBboxVolsMm3.Average() : 0.0;
             double avgPoreX_mm = poreXsMm.Any() ? poreXsMm.Average() : 0.0;
@@ -522,7 +522,7 @@ namespace BravoNex.Components._8_Characterization
 
             double compAspectRatioNorm = CalculateAspectRatioNormalized(gross_bbox_mm);
             double avgPoreAR_vs_compAR_Ratio =
-                (compAspectRatioNorm > 0.0) ? (avgPoreAspectRatioNormNow / compAspectRatioNorm) : 0.0;
+                (compAspectRatioNorm > 0.0) ? (avgPoreAspectRatioNorm / compAspectRatioNorm) : 0.0;
 
             bool tpmsLike = avgPoreVol_vs_compVol_Ratio > 0.8;
 
@@ -588,29 +588,25 @@ namespace BravoNex.Components._8_Characterization
             Fp = Clamp01(Fp);
 
             // Porosity gating: low porosity pulls the result toward the neutral value 0.5
-            double porePermRelFinal = Lerp(0.5, Fp, poreGateHigh);
+            double poreFlowRelation = Lerp(0.5, Fp, poreGateHigh);
 
             // Final clamp
-            porePermRelFinal = Clamp01(porePermRelFinal);
-
-            // Convert pore sizes to meters
-            double poreSizeM = avgPoreSizeB_m;
-            double poreZm = avgPoreZ_m;
+            poreFlowRelation = Clamp01(poreFlowRelation);
 
             // Gross volume uses bbox volume
-            double totalVolCm3 = totalSolidVolMm3 / 1000.0;
-            double totalVoidCm3 = totalVoidVolMm3 / 1000.0;
+            double totalSolidVolCm3 = totalSolidVolMm3 / 1000.0;
+            double totalVoidVolCm3 = totalVoidVolMm3 / 1000.0;
             double totalVbboxCm3 = vbboxComponentMm3 / 1000.0;
 
-            double totalVolM3 = totalSolidVolMm3 / 1e9;
-            double totalVoidM3 = totalVoidVolMm3 / 1e9;
+            double totalSolidVolM3 = totalSolidVolMm3 / 1e9;
+            double totalVoidVolM3 = totalVoidVolMm3 / 1e9;
             double totalVbboxM3 = vbboxComponentMm3 / 1e9;
 
-            double totalVolCm2 = totalSolidAreaMm2 / 100.0;
-            double totalVoidCm2 = totalVoidAreaMm2 / 100.0;
+            double totalSolidAreaCm2 = totalSolidAreaMm2 / 100.0;
+            double totalVoidAreaCm2 = totalVoidAreaMm2 / 100.0;
 
-            double totalVolM2 = totalSolidAreaMm2 / 1e6;
-            double totalVoidM2 = totalVoidAreaMm2 / 1e6;
+            double totalSolidAreaM2 = totalSolidAreaMm2 / 1e6;
+            double totalVoidAreaM2 = totalVoidAreaMm2 / 1e6;
 
             double wetAreaM2 = wetAreaMm2 / 1e6;
 
@@ -620,33 +616,33 @@ namespace BravoNex.Components._8_Characterization
             // ------------------------------------------------------------------
             // Build lists for named outputs
             // ------------------------------------------------------------------
-            var text = new System.Collections.Generic.List<string>();
-            var val = new System.Collections.Generic.List<double>();
+            var volAreaNames = new List<string>();
+            var volAreaValues = new List<double>();
 
-            text.Add("comp_gross_vol_cm3"); val.Add(totalVbboxCm3);
-            text.Add("comp_gross_vol_m3"); val.Add(totalVbboxM3);
+            volAreaNames.Add("comp_gross_vol_cm3"); volAreaValues.Add(totalVbboxCm3);
+            volAreaNames.Add("comp_gross_vol_m3"); volAreaValues.Add(totalVbboxM3);
 
-            text.Add("solid_vol_cm3"); val.Add(totalVolCm3);
-            text.Add("solid_vol_m3"); val.Add(totalVolM3);
+            volAreaNames.Add("solid_vol_cm3"); volAreaValues.Add(totalSolidVolCm3);
+            volAreaNames.Add("solid_vol_m3"); volAreaValues.Add(totalSolidVolM3);
 
-            text.Add("solid_area_cm2"); val.Add(totalVolCm2);
-            text.Add("solid_area_m2"); val.Add(totalVolM2);
+            volAreaNames.Add("solid_area_cm2"); volAreaValues.Add(totalSolidAreaCm2);
+            volAreaNames.Add("solid_area_m2"); volAreaValues.Add(totalSolidAreaM2);
 
-            text.Add("void_vol_cm3"); val.Add(totalVoidCm3);
-            text.Add("void_vol_m3"); val.Add(totalVoidM3);
+            volAreaNames.Add("void_vol_cm3"); volAreaValues.Add(totalVoidVolCm3);
+            volAreaNames.Add("void_vol_m3"); volAreaValues.Add(totalVoidVolM3);
 
-            text.Add("void_area_cm2"); val.Add(totalVoidCm2);
-            text.Add("void_area_m2"); val.Add(totalVoidM2);
+            volAreaNames.Add("void_area_cm2"); volAreaValues.Add(totalVoidAreaCm2);
+            volAreaNames.Add("void_area_m2"); volAreaValues.Add(totalVoidAreaM2);
 
-            text.Add("avg_pore_bbox_vol_cm3"); val.Add(avgPoreBboxVolCm3);
-            text.Add("avg_pore_bbox_vol_m3"); val.Add(avgPoreBboxVolM3);
+            volAreaNames.Add("avg_pore_bbox_vol_cm3"); volAreaValues.Add(avgPoreBboxVolCm3);
+            volAreaNames.Add("avg_pore_bbox_vol_m3"); volAreaValues.Add(avgPoreBboxVolM3);
 
             // ------------------------------------------------------------------
             // Human-readable summary (version first)
             // ------------------------------------------------------------------
             string bboxSource = hasBoxInput ? "USER" : "AUTO";
             string wetSource = hasWet ? "mesh_wet" : "NONE";
-            string accSource = hasSolid ? "mesh_solid" : "DERIVED (bbox - void)";
+            string solidSource = hasSolid ? "mesh_solid" : "DERIVED (bbox - void)";
 
             if (derivedMode)
             {
@@ -654,10 +650,10 @@ namespace BravoNex.Components._8_Characterization
                     "mesh_solid not provided: using derived mode (solid volume from bbox remainder, solid area = 0).");
             }
 
-            var add = (
+            var summary = (
                 $"Version = {_versionTag}\n" +
                 $"BBox source = {bboxSource}\n" +
-                $"Solid source = {accSource}\n" +
+                $"Solid source = {solidSource}\n" +
                 $"Wet source = {wetSource}\n" +
                 $"Flow axis = {flowAxis} (sign={flowDir})\n" +
                 $"Face area (A) = {comp_area_m2:0.###} m²\n" +
@@ -665,11 +661,11 @@ namespace BravoNex.Components._8_Characterization
                 $"Relative density = {relDensity:0.###}\n" +
                 $"Porosity φ = {compPorosity:0.###}\n" +
                 $"# pores (valid) = {validPores}\n" +
-                $"Avg pore size b = {poreSizeM * 1000.0:0.#} mm\n" +
-                $"Avg pore height Δz = {poreZm * 1000.0:0.#} mm\n" +
+                $"Avg pore size b = {avgPoreSizeB_m * 1000.0:0.#} mm\n" +
+                $"Avg pore height Δz = {avgPoreZ_m * 1000.0:0.#} mm\n" +
                 $"TPMS scaling = {(tpmsLike ? "ON" : "OFF")} (Vratio={avgPoreVol_vs_compVol_Ratio:0.###}) | cell_array={cell_nx};{cell_ny};{cell_nz}\n" +
                 $"Awet = {wetAreaM2:0.###} m² | Dh = {Dh_m * 1000.0:0.#} mm\n" +
-                $"Fp_final = {porePermRelFinal:0.###}\n" +
+                $"Fp_final = {poreFlowRelation:0.###}\n" +
                 $"Fp details:\n" +
                 $"  Fp_geom(vol-wtd) = {poresParallelDominanceWeighted:0.###}\n" +
                 $"  iso_disp = {isoDisp:0.###}\n" +
@@ -681,9 +677,9 @@ namespace BravoNex.Components._8_Characterization
                 $"  PCA samples cap = {pcaMaxSamples} | p={p_align:0.##} | q={q_space:0.##}\n"
             ).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            DA.SetDataList(0, add);
-            DA.SetDataList(1, text);
-            DA.SetDataList(2, val);
+            DA.SetDataList(0, summary);
+            DA.SetDataList(1, volAreaNames);
+            DA.SetDataList(2, volAreaValues);
 
             // Numeric outputs
             DA.SetData(3, comp_area_m2);
@@ -692,17 +688,17 @@ namespace BravoNex.Components._8_Characterization
             DA.SetData(6, compPorosity);
             DA.SetData(7, avgPoreSizeB_m);
             DA.SetData(8, avgPoreZ_m);
-            DA.SetData(9, porePermRelFinal);
+            DA.SetData(9, poreFlowRelation);
             DA.SetData(10, validPores);
 
             DA.SetData(11, avgSphericity);
-            DA.SetData(12, avgPoreAspectRatioNormNow);
+            DA.SetData(12, avgPoreAspectRatioNorm);
             DA.SetData(13, avgPoreVol_vs_compVol_Ratio);
             DA.SetData(14, avgPoreAR_vs_compAR_Ratio);
             DA.SetData(15, isoDisp);
 
             DA.SetData(16, Dh_m);
-            DA.SetData(17, totalVoidM3);
+            DA.SetData(17, totalVoidVolM3);
             DA.SetData(18, wetAreaM2);
         }
 
@@ -730,8 +726,8 @@ namespace BravoNex.Components._8_Characterization
         }
 
         private static BoundingBox ComputeUnionBoundingBox(
-            System.Collections.Generic.List<Mesh> solids,
-            System.Collections.Generic.List<Mesh> voids)
+            List<Mesh> solids,
+            List<Mesh> voids)
         {
             BoundingBox union = BoundingBox.Empty;
             bool first = true;
@@ -818,9 +814,9 @@ namespace BravoNex.Components._8_Characterization
         /// Isotropic dispersion using pairwise distances between centroids of void meshes.
         /// Returns 1 = uniformly dispersed, 0 = clustered.
         /// </summary>
-        private static double CalculateIsotropicDispersion(System.Collections.Generic.List<Mesh> voidMeshes)
+        private static double CalculateIsotropicDispersion(List<Mesh> voidMeshes)
         {
-            var centroids = new System.Collections.Generic.List<Point3d>();
+            var centroids = new List<Point3d>();
 
             foreach (Mesh m in voidMeshes.Where(x => x != null))
             {
@@ -830,7 +826,7 @@ namespace BravoNex.Components._8_Characterization
 
             if (centroids.Count < 2) return 1.0;
 
-            var dists = new System.Collections.Generic.List<double>();
+            var dists = new List<double>();
             for (int i = 0; i < centroids.Count; i++)
             {
                 for (int j = i + 1; j < centroids.Count; j++)
@@ -897,7 +893,7 @@ namespace BravoNex.Components._8_Characterization
             return Clamp01((c - min) / span);
         }
 
-        private static double ComputeSpan01(System.Collections.Generic.List<double> values01)
+        private static double ComputeSpan01(List<double> values01)
         {
             if (values01 == null || values01.Count == 0) return 0.0;
 
@@ -918,7 +914,7 @@ namespace BravoNex.Components._8_Characterization
         /// Layer detection using sorted 1D values and a tolerance band.
         /// Returns detected number of layers (approx via gap clustering).
         /// </summary>
-        private static int DetectCentroidLayers(System.Collections.Generic.List<double> centroidPos01, double tolerance01)
+        private static int DetectCentroidLayers(List<double> centroidPos01, double tolerance01)
         {
             if (centroidPos01 == null || centroidPos01.Count == 0) return 0;
             if (centroidPos01.Count == 1) return 1;
@@ -956,9 +952,9 @@ namespace BravoNex.Components._8_Characterization
         /// <summary>
         /// Uniform sampling over mesh.Vertices (cap at maxPoints) -> list.
         /// </summary>
-        private static System.Collections.Generic.List<Point3d> GetMeshSamplePoints(Mesh mesh, int maxPoints)
+        private static List<Point3d> GetMeshSamplePoints(Mesh mesh, int maxPoints)
         {
-            var pts = new System.Collections.Generic.List<Point3d>();
+            var pts = new List<Point3d>();
             if (mesh == null) return pts;
 
             int total = mesh.Vertices.Count;
@@ -972,7 +968,7 @@ namespace BravoNex.Components._8_Characterization
                 return pts;
             }
 
-            double step = (double)(total - 1) / (double)(cap - 1);
+            double step = (double)(total - 1) / (cap - 1);
             for (int k = 0; k < cap; k++)
             {
                 int idx = (int)Math.Round(k * step);
