@@ -17,7 +17,7 @@
 //   - For irregular cavities: equivalent rectangle from max slice area and median aspect ratio
 //   - For regular cavities: b = bbox dimension in the measurement plane
 //
-// IMPORTANT (aligned with your Python + Excel):
+// IMPORTANT (aligned with the Python + Excel tools):
 //   - emissivity input = single surface emissivity; compute:
 //       E_eff  = 1 / (1/eps1 + 1/eps2 - 1)
 //       hr_bb  = 4 σ Tm³
@@ -367,7 +367,7 @@ namespace BravoNex.Components._9_Heat_Transfer
             double inv_ns1 = 1.0 / (n_slices - 1);
 
             // marks an invalid cavity: zero results, tag in mode
-            void Set(int idx, string tag)
+            void SetInvalid(int idx, string tag)
             {
                 eq_thermal_cond[idx] = 0.0;
                 rg_m2k_w[idx] = 0.0;
@@ -386,10 +386,10 @@ namespace BravoNex.Components._9_Heat_Transfer
             Parallel.For(0, m, i =>
             {
                 var mh = mesh_void[i];
-                if (mh == null) { Set(i, "null_mesh"); return; }
+                if (mh == null) { SetInvalid(i, "null_mesh"); return; }
 
                 var bb = mh.GetBoundingBox(true);
-                if (!bb.IsValid) { Set(i, "invalid_bbox"); return; }
+                if (!bb.IsValid) { SetInvalid(i, "invalid_bbox"); return; }
 
                 // bbox dims in mm
                 double Dx = bb.Max.X - bb.Min.X;
@@ -414,7 +414,7 @@ namespace BravoNex.Components._9_Heat_Transfer
                 double b_mm = Dx;
                 double b_m_local = Math.Max(b_mm / 1000.0, 1e-9);
 
-                double A_bbox_m2 = ((is_horizontal ? Dx : Dx) / 1000.0) * ((is_horizontal ? Dy : Dz) / 1000.0);
+                double A_bbox_m2 = (Dx / 1000.0) * ((is_horizontal ? Dy : Dz) / 1000.0);
                 A_bbox_m2 = Math.Max(A_bbox_m2, 1e-12);
 
                 // planes strictly inside to avoid overlapping faces

@@ -181,8 +181,8 @@ namespace BravoNex.Components._9_Heat_Transfer
             double rt         = rsi + totalMatR + RSE;
             double u          = 1.0 / rt;
             double matUval    = totalMatR > 0 ? 1.0 / totalMatR : double.PositiveInfinity;
-            double totalDmm   = totalD / 1000.0;
-            double lambdaEq  = totalMatR > 0 ? totalDmm / totalMatR : double.PositiveInfinity;
+            double totalD_m   = totalD / 1000.0;
+            double lambdaEq  = totalMatR > 0 ? totalD_m / totalMatR : double.PositiveInfinity;
             double q          = u * deltaT;
 
             // ── Info text ────────────────────────────────────────────────────────
