@@ -113,9 +113,9 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
         public wsp_Ut15_GH_AI_Bridge()
             : base(NAME, NICK, DESC, CAT, SUBCAT)
         {
-            var asm = Assembly.GetExecutingAssembly().GetName().Version;
-            _versionTag = asm != null
-                ? $"v{asm.Major}.{asm.Minor}.{asm.Build}"
+            var v = Assembly.GetExecutingAssembly().GetName().Version;
+            _versionTag = v != null
+                ? $"v{v.Major}.{v.Minor}.{v.Build}"
                 : "v1.0.x";
 
             Message = _versionTag;
@@ -125,7 +125,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
         public override Guid ComponentGuid => new Guid("5F5D0B7E-4C18-4C02-8B1D-24F2206B1F17");
         public override GH_Exposure Exposure => GH_Exposure.tertiary;
 
-        protected override System.Drawing.Bitmap Icon
+        protected override Bitmap Icon
         {
             get
             {
@@ -135,7 +135,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
 
                     using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(iconResourceName))
                     {
-                        return stream != null ? new System.Drawing.Bitmap(stream) : null;
+                        return stream != null ? new Bitmap(stream) : null;
                     }
                 }
                 catch
@@ -567,7 +567,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
 
                 if (!string.IsNullOrWhiteSpace(cmd.GroupColor))
                 {
-                    try { group.Colour = System.Drawing.ColorTranslator.FromHtml(cmd.GroupColor); }
+                    try { group.Colour = ColorTranslator.FromHtml(cmd.GroupColor); }
                     catch { group.Colour = Color.FromArgb(255, 245, 219, 92); }
                 }
                 else
@@ -832,7 +832,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                 int updated = 0, created = 0;
                 bool expandRange = cmd.ExpandRange ?? true;
                 bool createMissing = cmd.CreateMissing ?? false;
-                bool createOut = cmd.CreateIfOutOfRange ?? false;
+                bool createIfOutOfRange = cmd.CreateIfOutOfRange ?? false;
 
                 var affected = new List<GH_NumberSlider>();
                 int pairCount = Math.Min(sliders.Count, values.Count);
@@ -846,7 +846,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                         affected.Add(slider);
                         ctx.MarkChanged();
                     }
-                    else if (outOfRange && createOut)
+                    else if (outOfRange && createIfOutOfRange)
                     {
                         var fb = CreateFallbackSlider(ctx, cmd, i, values[i]);
                         if (fb != null) { created++; affected.Add(fb); }
@@ -1288,31 +1288,31 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                 for (int i = 0; i < allObjs.Count; i++)
                 {
                     var o = allObjs[i];
-                    var jo = new Newtonsoft.Json.Linq.JObject();
+                    var jo = new JObject();
                     jo["id"] = GetIdx(o.Id);
                     jo["n"] = o.Name;
                     if (!string.IsNullOrEmpty(o.NickName) && o.NickName != o.Name) jo["nn"] = o.NickName;
                     jo["t"] = o.TypeName;
                     if (!string.IsNullOrEmpty(o.Category)) jo["cat"] = o.Category;
                     if (!string.IsNullOrEmpty(o.SubCategory)) jo["sub"] = o.SubCategory;
-                    jo["x"] = System.Math.Round(o.PivotX, 1);
-                    jo["y"] = System.Math.Round(o.PivotY, 1);
+                    jo["x"] = Math.Round(o.PivotX, 1);
+                    jo["y"] = Math.Round(o.PivotY, 1);
                     if (o.RuntimeLevel != "OK" && o.RuntimeLevel != "N/A") jo["rl"] = o.RuntimeLevel;
                     if (!string.IsNullOrEmpty(o.Value)) jo["v"] = o.Value;
                     if (o.Inputs.Count > 0)
                     {
-                        var inArr = new Newtonsoft.Json.Linq.JArray();
+                        var inArr = new JArray();
                         foreach (var inp in o.Inputs)
                         {
-                            var jp = new Newtonsoft.Json.Linq.JObject();
+                            var jp = new JObject();
                             jp["n"] = inp.Name;
                             if (inp.Sources.Count > 0)
                             {
-                                var srcArr = new Newtonsoft.Json.Linq.JArray();
+                                var srcArr = new JArray();
                                 foreach (var src in inp.Sources)
                                 {
                                     int idx = GetIdx(src.SourceId);
-                                    srcArr.Add(new Newtonsoft.Json.Linq.JArray(idx, src.SourceParam));
+                                    srcArr.Add(new JArray(idx, src.SourceParam));
                                 }
                                 jp["src"] = srcArr;
                             }
@@ -1322,12 +1322,12 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                     }
                     if (o.Outputs.Count > 0)
                     {
-                        var outArr = new Newtonsoft.Json.Linq.JArray();
+                        var outArr = new JArray();
                         foreach (var outp in o.Outputs) outArr.Add(outp.Name);
                         jo["out"] = outArr;
                     }
                     sb.Append("    ");
-                    sb.Append(jo.ToString(Newtonsoft.Json.Formatting.None));
+                    sb.Append(jo.ToString(Formatting.None));
                     if (i < allObjs.Count - 1) sb.Append(",");
                     sb.AppendLine();
                 }
@@ -1560,8 +1560,7 @@ Bridge root folder:
                 var byNick = doc.Objects
                     .Where(o => string.Equals(o.NickName, nickName, StringComparison.OrdinalIgnoreCase))
                     .ToList();
-                if (byNick.Count == 1) return byNick[0];
-                if (byNick.Count > 1) return byNick[0];
+                if (byNick.Count >= 1) return byNick[0];
             }
 
             if (!string.IsNullOrWhiteSpace(name))
@@ -1569,8 +1568,7 @@ Bridge root folder:
                 var byName = doc.Objects
                     .Where(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase))
                     .ToList();
-                if (byName.Count == 1) return byName[0];
-                if (byName.Count > 1) return byName[0];
+                if (byName.Count >= 1) return byName[0];
             }
 
             if (!string.IsNullOrWhiteSpace(query))
@@ -1963,7 +1961,7 @@ Bridge root folder:
 
         private void ExpireDocumentSoon(GH_Document doc)
         {
-            doc.ScheduleSolution(1, _ => _.NewSolution(false));
+            doc.ScheduleSolution(1, d => d.NewSolution(false));
         }
 
         // ── Quick helpers ──────────────────────────────────────────────────────────
@@ -2017,7 +2015,7 @@ Bridge root folder:
             public bool GraphChanged { get; private set; }
             public string Path { get; }
 
-            public ExecutionContext(GH_Document doc, string path = "")     // Optional param
+            public ExecutionContext(GH_Document doc, string path = "")
             {
                 Doc = doc;
                 Path = path ?? "";
@@ -2124,7 +2122,7 @@ Bridge root folder:
                     Success = true,
                     Message = message,
                     ExecutedAt = DateTime.UtcNow,
-                    Data = createdId != null ? (object)new { CreatedId = createdId } : null
+                    Data = createdId != null ? new { CreatedId = createdId } : null
                 };
         }
 
