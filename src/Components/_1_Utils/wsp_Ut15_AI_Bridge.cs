@@ -1263,7 +1263,10 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                 if (filter == "wasp")
                     allObjs = allObjs.Where(o => string.Equals(o.Category, CAT, StringComparison.OrdinalIgnoreCase)).ToList();
                 else if (filter == "wired")
-                    allObjs = allObjs.Where(o => o.Inputs.Any(i => i.Sources.Count > 0) || o.Outputs.Count > 0).ToList();
+                {
+                    var feedingIds = new HashSet<string>(allObjs.SelectMany(o => o.Inputs).SelectMany(i => i.Sources).Select(src => src.SourceId), StringComparer.OrdinalIgnoreCase);
+                    allObjs = allObjs.Where(o => o.Inputs.Any(i => i.Sources.Count > 0) || feedingIds.Contains(o.Id)).ToList();
+                }
 
                 // Build compact JSON manually
                 var guidToIdx = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -1278,6 +1281,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
                     return idx;
                 };
                 foreach (var o in allObjs) _ = GetIdx(o.Id);
+                foreach (var o in allObjs) foreach (var inp in o.Inputs) foreach (var src in inp.Sources) _ = GetIdx(src.SourceId);
 
                 var sb = new StringBuilder();
                 sb.AppendLine("{");
