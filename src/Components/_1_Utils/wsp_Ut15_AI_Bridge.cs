@@ -1748,7 +1748,7 @@ Bridge root folder:
                 AnchorNickName = baseCmd.AnchorNickName,
                 Side = baseCmd.Side,
                 X = baseCmd.X,
-                Y = baseCmd.Y,
+                Y = baseCmd.Y + (index * (baseCmd.StepY ?? 90d)),
                 DX = baseCmd.DX ?? 220d,
                 DY = (baseCmd.DY ?? 0d) + (index * (baseCmd.StepY ?? 90d)),
                 Min = JToken.FromObject(baseCmd.NewSliderMin ?? Math.Min(0d, value)),
