@@ -72,7 +72,7 @@ namespace BravoNex
                 using (var stream = asm.GetManifestResourceStream(
                     "BravoNex.Resources.Icons.16_heat_trasnfer.png"))
                 {
-                    return stream != null ? new Bitmap(stream) : null;
+                    return stream != null ? new Bitmap(new Bitmap(stream)) : null;
                 }
             }
         }

@@ -46,7 +46,7 @@ namespace BravoNex.Components._1_Utils
                           .GetManifestResourceStream(
                               "BravoNex.Resources.Icons.wsp_Ut08_ChatGPT v1.png");
 
-                    return s != null ? new System.Drawing.Bitmap(s) : null;
+                    return s != null ? new System.Drawing.Bitmap(new System.Drawing.Bitmap(s)) : null;
                 }
                 catch { }
                 return null;

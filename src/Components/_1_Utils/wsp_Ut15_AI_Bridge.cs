@@ -135,7 +135,7 @@ COMMAND TYPES (all accept BatchId + Commands[] or a single object)
 
                     using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(iconResourceName))
                     {
-                        return stream != null ? new Bitmap(stream) : null;
+                        return stream != null ? new Bitmap(new Bitmap(stream)) : null;
                     }
                 }
                 catch

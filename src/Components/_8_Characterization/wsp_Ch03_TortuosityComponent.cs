@@ -33,7 +33,7 @@ namespace BravoNex.Components._8_Characterization
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 using (var stream = assembly.GetManifestResourceStream("BravoNex.Resources.Icons.18_Tortuosity.png"))
                 {
-                    return stream != null ? new System.Drawing.Bitmap(stream) : null;
+                    return stream != null ? new System.Drawing.Bitmap(new System.Drawing.Bitmap(stream)) : null;
                 }
             }
         }

@@ -39,7 +39,7 @@ namespace BravoNex.Components._8_Characterization
                     var asm = Assembly.GetExecutingAssembly();
                     using (Stream s = asm.GetManifestResourceStream("BravoNex.Resources.Icons.wsp_Ch04_Porosity.png"))
                     {
-                        return (s != null) ? new Bitmap(s) : null;
+                        return (s != null) ? new Bitmap(new Bitmap(s)) : null;
                     }
                 }
                 catch { return null; }

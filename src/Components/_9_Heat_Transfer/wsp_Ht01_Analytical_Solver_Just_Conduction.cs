@@ -35,7 +35,7 @@ namespace BravoNex.Components._9_Heat_Transfer
                 {
                     var asm = Assembly.GetExecutingAssembly();
                     using var stream = asm.GetManifestResourceStream("BravoNex.Resources.Icons.wsp_Ht01_Analytical Solver just Conduction.png");
-                    return stream != null ? new Bitmap(stream) : null;
+                    return stream != null ? new Bitmap(new Bitmap(stream)) : null;
                 }
                 catch
                 {

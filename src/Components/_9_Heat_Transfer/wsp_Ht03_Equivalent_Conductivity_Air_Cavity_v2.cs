@@ -75,7 +75,7 @@ namespace BravoNex.Components._9_Heat_Transfer
                     var asm = Assembly.GetExecutingAssembly();
                     using (var s = asm.GetManifestResourceStream(
                         "BravoNex.Resources.Icons.wsp_Ht03_Equivalent Thermal Conductivity Air-Cavities.png"))
-                        return s == null ? null : new Bitmap(s);
+                        return s == null ? null : new Bitmap(new Bitmap(s));
                 }
                 catch { }
                 return null;

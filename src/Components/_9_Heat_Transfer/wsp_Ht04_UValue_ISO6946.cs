@@ -49,7 +49,7 @@ namespace BravoNex.Components._9_Heat_Transfer
                 {
                     string name = "BravoNex.Resources.Icons.wsp_Ht04_U-value (ISO 6946).png";
                     using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
-                    if (stream != null) return new System.Drawing.Bitmap(stream);
+                    if (stream != null) return new System.Drawing.Bitmap(new System.Drawing.Bitmap(stream));
                 }
                 catch { }
                 return null;
